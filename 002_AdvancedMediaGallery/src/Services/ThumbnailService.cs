@@ -82,7 +82,7 @@ public sealed class ThumbnailService
             return (0, 0, 0, "Thumbnail cache is disabled. Enable it in General settings to create and show cached video thumbnails.");
 
         var ffmpeg = FindFfmpeg();
-        if (ffmpeg == null) return (0, 0, 0, "FFmpeg was not found. Place ffmpeg.exe in the runtime folder or install FFmpeg and add it to Windows PATH.");
+        if (ffmpeg == null) return (0, 0, 0, FfmpegMissingMessage);
         Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "video-thumbnails"));
         int created = 0, skipped = 0, failed = 0;
         var processedOutputs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -309,7 +309,9 @@ public sealed class ThumbnailService
         try { if (File.Exists(path)) File.Delete(path); } catch { }
     }
 
-    private static string? FindFfmpeg()
+    internal const string FfmpegMissingMessage = "FFmpeg was not found. Place ffmpeg.exe in the runtime folder or install FFmpeg and add it to Windows PATH.";
+
+    internal static string? FindFfmpeg()
     {
         var local = Path.Combine(AppContext.BaseDirectory, "runtime", "ffmpeg.exe");
         if (File.Exists(local)) return local;
