@@ -188,7 +188,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
     private void AdjustMusicForVideo()
     {
         _musicWasPlaying = _vm.MusicPlayer.IsPlaying;
-        if (_musicWasPlaying && _vm.Config.VideoMusicBehavior == VideoMusicBehavior.PausePlaylist)
+        if (_musicWasPlaying && _vm.Config.VideoMusicBehavior == VideoMusicBehavior.PauseMusic)
         {
             _vm.MusicPlayer.Pause();
             _musicAdjustedForVideo = true;
@@ -208,7 +208,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
         if (_vm.Config.VideoMusicBehavior == VideoMusicBehavior.LowerMusicVolume)
             _vm.MusicPlayer.RestoreAfterVideo(false);
 
-        if (_vm.Config.VideoMusicBehavior == VideoMusicBehavior.PausePlaylist)
+        if (_vm.Config.VideoMusicBehavior == VideoMusicBehavior.PauseMusic)
             _vm.MusicPlayer.RestoreAfterVideo(_musicWasPlaying);
 
         _musicAdjustedForVideo = false;

@@ -27,26 +27,6 @@ namespace AdvancedMediaGallery.Views
 {
     public partial class VideosPage : UserControl, ISearchRefreshable
     {
-        private readonly MainViewModel _vm;
-        private readonly DispatcherTimer _resizeRefreshTimer;
-        private readonly WmpHost _player;
-        private MediaItem? _currentVideo;
-        private bool _isPlaying;
-        private bool _usingMpvPlayer;
-        private bool _usingModernPlayer;
-        private bool _usingFallbackPlayer;
-        private bool _usingVlcPlayer;
-        private bool _largePlayer;
-        private bool _optionsOpen;
-        private bool _videoSurfaceRemovedForLayout;
-        private bool _castPromptWasPlaying;
-        private bool _castingVideo;
-        private bool _castPanelOpen;
-        private bool _castPanelBusy;
-        private MediaItem? _pendingCastVideo;
-        private List<CastDevice> _castDevices = new List<CastDevice>();
-        private string _videoCastInfoMessage = "";
-
         /// <summary>
         /// Async void click handler. _castPanelBusy keeps a second click or a double-click from
         /// starting a parallel cast while one is in flight. The finally block clears it whether the

@@ -15,25 +15,6 @@ namespace AdvancedMediaGallery.Views;
 
 public partial class VideosPage : UserControl, ISearchRefreshable
 {
-    private void VideosPage_Loaded(object s, RoutedEventArgs e)
-    {
-        // ConfigureModernPlayerAsync is started without being awaited, so LoadCategoryFilter and
-        // Render run before it finishes, and any exception it throws is not seen here.
-        ConfigurePlayer(); ConfigureVlcPlayer(); _ = ConfigureModernPlayerAsync(); LoadCategoryFilter(); Render();
-    }
-    private void Stop_Click(object s, RoutedEventArgs e) => StopPlayback(true);
-    private void Timer_Tick(object? s, EventArgs e) => UpdateTime();
-    /// <summary>
-    /// The timer is stopped first so that one burst of size changes causes a single surface refresh
-    /// rather than one refresh per tick.
-    /// </summary>
-    private async void ResizeRefreshTimer_Tick(object? s, EventArgs e) { _resizeRefreshTimer.Stop(); await RefreshVideoSurfaceAfterLayoutChangeAsync(); }
-    /// <summary>
-    /// Only queues the refresh; the actual work waits for the resize timer, so rapid size changes
-    /// during a drag are merged.
-    /// </summary>
-    private void PlayerPanel_SizeChanged(object s, SizeChangedEventArgs e) { QueueVideoSurfaceResizeRefresh(); }
-
     /// <summary>
     /// Holds the user's choices from a missing-codec prompt; each flag is read separately, so more
     /// than one can be set at once.

@@ -13,7 +13,7 @@ using System.Linq;
 
 namespace AdvancedMediaGallery.Views;
 
-public partial class VideosPage : System.Windows.Controls.UserControl, AdvancedMediaGallery.Services.ISearchRefreshable
+public partial class VideosPage : System.Windows.Controls.UserControl, AdvancedMediaGallery.Views.ISearchRefreshable
 {
     private void PrepareVideoSurfaceForCasting(MediaItem video)
     {
@@ -89,7 +89,7 @@ public partial class VideosPage : System.Windows.Controls.UserControl, AdvancedM
         this.OptionsPanel.Visibility = System.Windows.Visibility.Visible;
         this._optionsOpen = true;
         this.OptionsButton.Content = "Close Edit";
-        this.SetButtonActive(this.OptionsButton, true);
+        SetButtonActive(this.OptionsButton, true);
         this.SetSidePanelContentInset(372, TimeSpan.FromMilliseconds(220));
 
         // Passing a null animation clears any running close animation on Opacity, so the value set
@@ -131,7 +131,7 @@ public partial class VideosPage : System.Windows.Controls.UserControl, AdvancedM
 
         this._optionsOpen = false;
         this.OptionsButton.Content = "Edit";
-        this.SetButtonActive(this.OptionsButton, false);
+        SetButtonActive(this.OptionsButton, false);
 
         if (!animate)
         {

@@ -113,7 +113,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
             Render();
         };
         // Leaving the page stops any playback and destroys the player host.
-        Unloaded += (_, _) => StopPlayback(destroyHost: true);
+        Unloaded += (_, _) => StopPlayback(hidePlayer: true);
         _timer.Tick += (_, _) => UpdateTime();
         _resizeRefreshTimer.Tick += async (_, _) =>
         {
@@ -387,7 +387,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
     {
         return _vm.FilteredLibrary
             .Cast<MediaItem>()
-            .Where(i => i.MediaType == MediaType.Video)
+            .Where(i => i.MediaType == Models.MediaType.Video)
             .Where(i => _selectedCategory == NoCategory
                 ? !HasValidVideoCategory(i)
                 : string.IsNullOrWhiteSpace(_selectedCategory) ||
