@@ -351,7 +351,7 @@ namespace AdvancedMediaGallery
             {
                 // While casting, the queue moves without starting local playback, and the new
                 // track is sent to the cast device instead.
-                _vm.MusicPlayer.Previous(autoStart: false);
+                _vm.MusicPlayer.Previous(play: false);
                 await CastCurrentMusicTrackAsync();
                 return;
             }
@@ -363,7 +363,7 @@ namespace AdvancedMediaGallery
         {
             if (_castingMusicQueue && _vm.CastService.IsCasting)
             {
-                _vm.MusicPlayer.Next(autoStart: false);
+                _vm.MusicPlayer.Next(play: false);
                 await CastCurrentMusicTrackAsync();
                 return;
             }

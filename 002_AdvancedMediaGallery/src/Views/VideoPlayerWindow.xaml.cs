@@ -47,7 +47,7 @@ public partial class VideoPlayerWindow : Window
 
         if (_musicWasPlaying)
         {
-            if (_vm.Config.VideoMusicBehavior == VideoMusicBehavior.Pause)
+            if (_vm.Config.VideoMusicBehavior == VideoMusicBehavior.PauseMusic)
             {
                 _vm.MusicPlayer.Pause();
             }
@@ -72,7 +72,7 @@ public partial class VideoPlayerWindow : Window
             _vm.MusicPlayer.RestoreAfterVideo(false);
         }
 
-        if (_vm.Config.VideoMusicBehavior == VideoMusicBehavior.Pause)
+        if (_vm.Config.VideoMusicBehavior == VideoMusicBehavior.PauseMusic)
         {
             _vm.MusicPlayer.RestoreAfterVideo(_musicWasPlaying);
         }
