@@ -36,6 +36,8 @@ public sealed class MusicPlayerService
     }
     public void SetQueue(IEnumerable<MediaItem> tracks, MediaItem? start = null)
     {
+        // With no start, the current track keeps its place.
+        start ??= CurrentTrack;
         _queue = tracks.Where(t => t.MediaType == MediaType.Music).ToList();
         // When start is not in the filtered queue, FindIndex gives -1, which leaves no current
         // track.
@@ -81,10 +83,11 @@ public sealed class MusicPlayerService
     public void Next(bool play = true)
     {
         if (_queue.Count == 0) return;
-        // Shuffle may pick the same index again; Repeat is not consulted, so the queue always
-        // wraps.
+        // Shuffle may pick the same index again; the queue wraps only with Repeat, otherwise
+        // playback stops after the last track.
         if (Shuffle) _index = Random.Shared.Next(_queue.Count);
-        else _index = (_index + 1) % _queue.Count;
+        else if (Repeat || _index + 1 < _queue.Count) _index = (_index + 1) % _queue.Count;
+        else { Stop(); return; }
         _player.Open(new Uri(CurrentTrack!.FilePath));
         if (play) Play(); else { IsPlaying = false; StateChanged?.Invoke(); }
     }
