@@ -74,10 +74,9 @@ public sealed class PhotoMetadataManager
             }
 
             var json = File.ReadAllText(_path);
-            // The deserialized dictionary compares keys with case, unlike the one created in code,
-            // so lookups after a reload match paths only with exact casing.
-            _metadata = JsonSerializer.Deserialize<Dictionary<string, PhotoUserMetadata>>(json) ??
-                        new Dictionary<string, PhotoUserMetadata>(StringComparer.OrdinalIgnoreCase);
+            // The entries are copied into the case-insensitive dictionary created in code.
+            foreach (var (path, values) in JsonSerializer.Deserialize<Dictionary<string, PhotoUserMetadata>>(json) ?? new())
+                _metadata[path] = values;
         }
         catch (Exception ex)
         {

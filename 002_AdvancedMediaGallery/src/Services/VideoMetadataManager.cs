@@ -70,10 +70,9 @@ public sealed class VideoMetadataManager
 				return;
 			}
 
-			// The deserialized dictionary uses the default comparer, so after a load lookups
-			// become case-sensitive.
-			_metadata = JsonSerializer.Deserialize<Dictionary<string, VideoUserMetadata>>(File.ReadAllText(_path))
-				?? new(StringComparer.OrdinalIgnoreCase);
+			// The entries are copied into the case-insensitive dictionary created in code.
+			foreach (var (path, meta) in JsonSerializer.Deserialize<Dictionary<string, VideoUserMetadata>>(File.ReadAllText(_path)) ?? new())
+				_metadata[path] = meta;
 		}
 		catch (Exception ex)
 		{
