@@ -38,9 +38,9 @@ public sealed class MediaScanner
                 continue;
             }
             IEnumerable<string> files;
-            // The enumeration is lazy, so access errors in subfolders can surface inside the loop
-            // below rather than here.
-            try { files = Directory.EnumerateFiles(root.Path, "*.*", SearchOption.AllDirectories); }
+            // The enumeration is lazy; subfolders that cannot be opened are skipped instead of
+            // failing the loop below. Hidden and system files are still listed.
+            try { files = Directory.EnumerateFiles(root.Path, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }); }
             catch (Exception ex) { _logger.Log("Unable to enumerate folder: " + root.Path, ex); continue; }
             foreach (var file in files)
             {
