@@ -245,9 +245,9 @@ public sealed class ThumbnailService
             2 => new System.Windows.Media.ScaleTransform(-1, 1, source.PixelWidth / 2.0, source.PixelHeight / 2.0),
             3 => new System.Windows.Media.RotateTransform(180),
             4 => new System.Windows.Media.ScaleTransform(1, -1, source.PixelWidth / 2.0, source.PixelHeight / 2.0),
-            5 => CreateTransform(source, new System.Windows.Media.ScaleTransform(-1, 1, source.PixelWidth / 2.0, source.PixelHeight / 2.0), new System.Windows.Media.RotateTransform(90)),
+            5 => CreateTransform(source, new System.Windows.Media.ScaleTransform(-1, 1, source.PixelWidth / 2.0, source.PixelHeight / 2.0), new System.Windows.Media.RotateTransform(270)),
             6 => new System.Windows.Media.RotateTransform(90),
-            7 => CreateTransform(source, new System.Windows.Media.ScaleTransform(-1, 1, source.PixelWidth / 2.0, source.PixelHeight / 2.0), new System.Windows.Media.RotateTransform(270)),
+            7 => CreateTransform(source, new System.Windows.Media.ScaleTransform(-1, 1, source.PixelWidth / 2.0, source.PixelHeight / 2.0), new System.Windows.Media.RotateTransform(90)),
             8 => new System.Windows.Media.RotateTransform(270),
             _ => null
         };

@@ -86,7 +86,7 @@ namespace AdvancedMediaGallery.Views
             _castSlideshow.Interval = _slideshow.Interval;
             _castSlideshow.Tick += async (_, _) => await AdvanceCastSlideshowAsync(1);
             Loaded += (_, _) => LoadCurrent();
-            Closed += (_, _) => _castSlideshow.Stop();
+            Closed += (_, _) => { _castSlideshow.Stop(); _slideshow.Stop(); };
         }
 
         /// <summary>

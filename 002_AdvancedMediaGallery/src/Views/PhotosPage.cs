@@ -1015,7 +1015,8 @@ public partial class PhotosPage : UserControl, ISearchRefreshable
     /// Packed form of a rational: numerator and denominator sit in the two 32-bit halves, but which
     /// half is which is not assumed. A 1 in one half with a larger value in the other is read as a
     /// whole number over 1, so 0x0000000100000033 gives 51 whichever half holds the 1. Otherwise
-    /// the high-over-low ratio wins, falling back to low-over-high, and 0 when both halves are 0.
+    /// low over high wins (WIC keeps the numerator in the low half), falling back to high over low,
+    /// and 0 when both halves are 0.
     /// </summary>
     private static double DecodeRational(ulong value)
     {
@@ -1037,7 +1038,7 @@ public partial class PhotosPage : UserControl, ISearchRefreshable
             return highOverLow;
         }
 
-        return highOverLow > 0 ? highOverLow : (lowOverHigh > 0 ? lowOverHigh : 0);
+        return lowOverHigh > 0 ? lowOverHigh : (highOverLow > 0 ? highOverLow : 0);
     }
 
     private static double DecodeRational(uint numerator, uint denominator)
