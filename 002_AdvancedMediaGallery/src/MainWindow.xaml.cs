@@ -93,6 +93,8 @@ namespace AdvancedMediaGallery
                 await RunWithBusyOverlayAsync(async () =>
                 {
                     await _vm.ScanAsync();
+                    if (PageHost.Content is ISearchRefreshable refreshable)
+                        refreshable.RefreshSearch(false);
                 }, force: true, message: "Library is loading...");
             }
 
