@@ -426,6 +426,8 @@ public partial class VideosPage : UserControl, ISearchRefreshable
             VideoStatusText.Text = wasStartupFailure ? "MPV failed" : "Finished";
             UpdatePlayerInfoText();
             RestoreMusic();
+            // A normal end stops the timer, so no later tick takes it for a player that failed to open.
+            if (!wasStartupFailure) _timer.Stop();
 
             if (wasStartupFailure && _currentVideo != null)
             {
