@@ -825,5 +825,9 @@ public partial class VideosPage : UserControl, ISearchRefreshable
         {
             PlayCurrentVideoInExternalVlc();
         }
+        else if (action.ConvertToMp4)
+        {
+            _ = ConvertCurrentVideoToMp4Async();
+        }
     }
 }

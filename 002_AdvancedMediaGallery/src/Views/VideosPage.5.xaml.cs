@@ -19,9 +19,10 @@ public partial class VideosPage : UserControl, ISearchRefreshable
         var hevc = new System.Windows.Controls.Button { Content = "Microsoft HEVC", MinWidth = 96 };
         var klite = new System.Windows.Controls.Button { Content = "K-Lite Mega", MinWidth = 96 };
         var vlc = new System.Windows.Controls.Button { Content = "Play in VLC", MinWidth = 96 };
+        var convert = new System.Windows.Controls.Button { Content = "Convert to MP4", MinWidth = 96 };
         var cancel = new System.Windows.Controls.Button { Content = "Cancel", MinWidth = 96 };
         var buttons = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0,24,0,0) };
-        buttons.Children.Add(hevc); buttons.Children.Add(klite); buttons.Children.Add(vlc); buttons.Children.Add(cancel);
+        buttons.Children.Add(hevc); buttons.Children.Add(klite); buttons.Children.Add(vlc); buttons.Children.Add(convert); buttons.Children.Add(cancel);
         var window = new System.Windows.Window { Title = "Missing Codec", Width = 560, Height = 360, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = Window.GetWindow(this), Background = ThemeResourceHelper.Brush("PanelAltBrush", System.Windows.Media.Color.FromRgb(32,36,45)), Content = new System.Windows.Controls.StackPanel{ Margin=new Thickness(22), Children={
             new System.Windows.Controls.TextBlock{ Text="Windows Media Player could not play this file.", FontSize=20, FontWeight=System.Windows.FontWeights.SemiBold, Foreground=ThemeResourceHelper.Brush("TextBrush", System.Windows.Media.Colors.White), TextWrapping=System.Windows.TextWrapping.Wrap },
             new System.Windows.Controls.TextBlock{ Text="Windows may be missing the codec needed for this video. You can install additional codecs, or play this file externally with the VLC player included with MelmeDor.", Foreground=ThemeResourceHelper.Brush("TextBrush", System.Windows.Media.Color.FromRgb(216,222,232)), TextWrapping=System.Windows.TextWrapping.Wrap, Margin=new Thickness(0,12,0,0)},
@@ -32,9 +33,10 @@ public partial class VideosPage : UserControl, ISearchRefreshable
         // or Cancel afterwards.
         hevc.Click += (_, _) => OpenCodecLink(MicrosoftHevcUrl);
         klite.Click += (_, _) => OpenCodecLink(KLiteCodecUrl);
-        // Only the VLC button sets PlayInVlc; closing the window with its title bar returns both
-        // flags false, and the checkbox choice is then not kept.
+        // Only the VLC button sets PlayInVlc and only the convert button ConvertToMp4; closing the
+        // window with its title bar leaves every flag false, and the checkbox choice is then not kept.
         vlc.Click += (_, _) => { result.PlayInVlc = true; result.DontShowAgain = dontShow.IsChecked == true; window.Close(); };
+        convert.Click += (_, _) => { result.ConvertToMp4 = true; result.DontShowAgain = dontShow.IsChecked == true; window.Close(); };
         cancel.Click += (_, _) => { result.DontShowAgain = dontShow.IsChecked == true; window.Close(); };
         // Blocks until one of the buttons or the title bar closes the window; result is filled in
         // by the click handlers.
@@ -53,6 +55,51 @@ public partial class VideosPage : UserControl, ISearchRefreshable
             _vm.Logger.Log("Could not open codec link: " + url, ex);
             ShowVideoMessage("MelmeDor could not open that codec link.", "MelmeDor");
         }
+    }
+
+    /// <summary>
+    /// Converts the current video to an MP4 beside it under the app's conversion overlay, whose
+    /// Cancel button stops FFmpeg, then rescans so the new file shows in the library.
+    /// </summary>
+    private async Task ConvertCurrentVideoToMp4Async()
+    {
+        if (_currentVideo is null || Window.GetWindow(this) is not MainWindow window) return;
+        var video = _currentVideo;
+        // The player holds the file open, so playback stops before FFmpeg reads it.
+        StopPlayback();
+        using var cancellation = new CancellationTokenSource();
+        EventHandler cancel = (_, _) => cancellation.Cancel();
+        window.ConversionCancelRequested += cancel;
+        // The bar stays indeterminate while the duration is still unknown.
+        var progress = new Progress<VideoConversionProgress>(p => window.ShowConversionOverlay(
+            p.Remaining is { } left ? $"{p.Message} About {left:h\\:mm\\:ss} left." : p.Message,
+            p.DurationSeconds > 0 ? p.Percent : null));
+        string message;
+        try
+        {
+            var output = await _vm.VideoConversionService.ConvertAsync(video, _vm.Config.VideoConversionEncoder, progress, cancellation.Token);
+            window.ShowConversionOverlay("Library is loading...");
+            // As with the Rescan button, Pro makes a backup before the rescan when backups are on.
+            if (_vm.IsProActivated && _vm.Config.BackupEnabled && _vm.Config.BackupBeforeRescan)
+                _vm.BackupManager.CreateBackup(_vm.Config, "backup");
+            await _vm.ScanAsync();
+            RefreshSearch(false);
+            message = "The video was converted and saved as " + System.IO.Path.GetFileName(output) + ".";
+        }
+        catch (OperationCanceledException)
+        {
+            message = "The conversion was cancelled.";
+        }
+        catch (Exception ex)
+        {
+            message = "MelmeDor could not convert this video. " + ex.Message;
+        }
+        finally
+        {
+            window.ConversionCancelRequested -= cancel;
+            window.HideConversionOverlay();
+        }
+        ShowVideoMessage(message, "Convert to MP4");
     }
 
     private void PlayCurrentVideoInExternalVlc()

@@ -24,6 +24,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
         public bool OpenMicrosoftHevc { get; set; }
         public bool OpenKLite { get; set; }
         public bool PlayInVlc { get; set; }
+        public bool ConvertToMp4 { get; set; }
         public bool DontShowAgain { get; set; }
     }
 
