@@ -74,7 +74,8 @@ public sealed class PhotoMetadataManager
             }
 
             var json = File.ReadAllText(_path);
-            // The entries are copied into the case-insensitive dictionary created in code.
+            // The entries are copied into a new case-insensitive dictionary.
+            _metadata = new Dictionary<string, PhotoUserMetadata>(StringComparer.OrdinalIgnoreCase);
             foreach (var (path, values) in JsonSerializer.Deserialize<Dictionary<string, PhotoUserMetadata>>(json) ?? new())
                 _metadata[path] = values;
         }

@@ -70,7 +70,8 @@ public sealed class VideoMetadataManager
 				return;
 			}
 
-			// The entries are copied into the case-insensitive dictionary created in code.
+			// The entries are copied into a new case-insensitive dictionary.
+			_metadata = new(StringComparer.OrdinalIgnoreCase);
 			foreach (var (path, meta) in JsonSerializer.Deserialize<Dictionary<string, VideoUserMetadata>>(File.ReadAllText(_path)) ?? new())
 				_metadata[path] = meta;
 		}
