@@ -150,6 +150,12 @@ public sealed class BackupManager
         {
             return;
         }
+        // ActivationService marks .mnstate Hidden, and Windows refuses to copy over a hidden
+        // file, so the attribute is cleared first as ActivationService does before its own write.
+        if (overwrite && File.Exists(destination))
+        {
+            File.SetAttributes(destination, File.GetAttributes(destination) & ~FileAttributes.ReadOnly & ~FileAttributes.Hidden);
+        }
         File.Copy(source, destination, overwrite);
     }
 }

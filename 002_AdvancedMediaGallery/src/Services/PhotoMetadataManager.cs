@@ -61,7 +61,7 @@ public sealed class PhotoMetadataManager
             Save();
     }
 
-    private void Load()
+    public void Load()
     {
         try
         {

@@ -61,7 +61,7 @@ public sealed class VideoMetadataManager
 		}
 	}
 
-	private void Load()
+	public void Load()
 	{
 		try
 		{

@@ -188,6 +188,12 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         Config = ConfigManager.Load();
         Logger.IsEnabled = Config.EnableMelmeDorLogs;
+        // A restored backup also brings back playlists and photo and video details, so they are
+        // read again instead of being written back over the restored files at the next save.
+        Playlists.Clear();
+        foreach (var p in PlaylistManager.Load()) Playlists.Add(p);
+        PhotoMetadataManager.Load();
+        VideoMetadataManager.Load();
         Library.Clear();
         // Clearing the flag lets EnsureCachedLibraryLoaded run the cache load again.
         _cachedLibraryLoaded = false;
