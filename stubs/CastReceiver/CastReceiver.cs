@@ -30,6 +30,7 @@ public sealed class CastReceiver : IDisposable
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly X509Certificate2 _certificate;
     private readonly HttpClient _http = new();
+    private readonly CancellationTokenSource _closing = new();
     private string? _sessionId;
     private int _mediaSessionId;
 
@@ -58,8 +59,12 @@ public sealed class CastReceiver : IDisposable
 
     private string TransportId => "web-" + _sessionId;
 
+    /// <summary>
+    /// Stops listening and drops the open connections, as a device that is switched off.
+    /// </summary>
     public void Dispose()
     {
+        _closing.Cancel();
         _listener.Stop();
         _http.Dispose();
         _certificate.Dispose();
@@ -82,6 +87,7 @@ public sealed class CastReceiver : IDisposable
     private async Task ServeAsync(TcpClient client)
     {
         using (client)
+        using (_closing.Token.Register(client.Dispose))
         {
             try
             {

@@ -154,27 +154,40 @@ public sealed class CastService
             _ = process.WaitForExitAsync().ContinueWith(_ => { try { File.Delete(output); } catch { } });
         });
 
-        if (early)
+        try
         {
-            // About two megabytes of fragments let the receiver start; a short video may finish before that.
-            while (!process.HasExited && (!File.Exists(output) || new FileInfo(output).Length < 2_000_000))
+            if (early)
             {
-                await Task.Delay(500, cancel.Token);
+                // About two megabytes of fragments let the receiver start; a short video may finish before that.
+                while (!process.HasExited && (!File.Exists(output) || new FileInfo(output).Length < 2_000_000))
+                {
+                    await Task.Delay(500, cancel.Token);
+                }
             }
-        }
-        else
-        {
-            await process.WaitForExitAsync(cancel.Token);
-        }
+            else
+            {
+                await process.WaitForExitAsync(cancel.Token);
+            }
 
-        cancel.Token.ThrowIfCancellationRequested();
-        if (process.HasExited && process.ExitCode != 0)
-        {
-            var error = (await errors).Trim().Split('\n').LastOrDefault();
-            throw new InvalidOperationException("FFmpeg could not convert the video for casting: " + error);
-        }
+            cancel.Token.ThrowIfCancellationRequested();
+            if (process.HasExited && process.ExitCode != 0)
+            {
+                var error = (await errors).Trim().Split('\n').LastOrDefault();
+                throw new InvalidOperationException("FFmpeg could not convert the video for casting: " + error);
+            }
 
-        await LoadAsync(device, item, new ServedFile(output, null, "video/mp4", early ? () => !process.HasExited : null), null);
+            await LoadAsync(device, item, new ServedFile(output, null, "video/mp4", early ? () => !process.HasExited : null), null);
+        }
+        catch
+        {
+            // A failed conversion or a refused stream leaves no FFmpeg running and no file behind.
+            if (Interlocked.CompareExchange(ref _transcode, null, cancel) == cancel)
+            {
+                cancel.Cancel();
+            }
+
+            throw;
+        }
     }
 
     private async Task LoadAsync(CastDevice device, MediaItem item, ServedFile file, ServedFile? cover)
@@ -586,7 +599,7 @@ public sealed class CastService
                 await using Stream content = file.Bytes != null
                     ? new MemoryStream(file.Bytes)
                     : new FileStream(file.Path!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                var head = $"Content-Type: {file.ContentType}\r\nAccept-Ranges: bytes\r\nConnection: close\r\n";
+                var head = $"Content-Type: {file.ContentType}\r\nConnection: close\r\n";
                 long length = content.Length, start = 0, end = length - 1;
                 if (file.Growing != null)
                 {
@@ -611,11 +624,11 @@ public sealed class CastService
                         return;
                     }
 
-                    head = $"HTTP/1.1 206 Partial Content\r\n{head}Content-Range: bytes {start}-{end}/{length}\r\nContent-Length: {end - start + 1}\r\n";
+                    head = $"HTTP/1.1 206 Partial Content\r\n{head}Accept-Ranges: bytes\r\nContent-Range: bytes {start}-{end}/{length}\r\nContent-Length: {end - start + 1}\r\n";
                 }
                 else
                 {
-                    head = $"HTTP/1.1 200 OK\r\n{head}Content-Length: {length}\r\n";
+                    head = $"HTTP/1.1 200 OK\r\n{head}Accept-Ranges: bytes\r\nContent-Length: {length}\r\n";
                 }
 
                 await stream.WriteAsync(Encoding.ASCII.GetBytes(head + "\r\n"));

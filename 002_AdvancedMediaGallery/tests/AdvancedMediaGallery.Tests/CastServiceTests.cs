@@ -91,6 +91,21 @@ public sealed class CastServiceTests : IAsyncLifetime
         Assert.Equal("ftyp"u8.ToArray(), _receiver.Fetched[(string)_receiver.Media["contentId"]!][4..8]);
     }
 
+    [Fact]
+    public async Task DeviceDroppingTheConnection_ClearsTheCastState()
+    {
+        await _cast.CastAsync(Device(), Item("beach.jpg", MediaType.Photo, new byte[] { 0xFF, 0xD8, 0xFF }));
+
+        _receiver.Dispose();
+        for (var wait = 0; wait < 50 && _cast.IsCasting; wait++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.False(_cast.IsCasting);
+        Assert.Null(_cast.CurrentDevice);
+    }
+
     private CastDevice Device() => new() { Name = "Stand-in", Host = "127.0.0.1", Port = _receiver.Port };
 
     private MediaItem Song()
