@@ -19,9 +19,15 @@ public sealed class CastServiceTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        await _cast.StopCurrentAsync();
-        _receiver.Dispose();
-        Directory.Delete(_folder, true);
+        try
+        {
+            await _cast.StopCurrentAsync();
+        }
+        finally
+        {
+            _receiver.Dispose();
+            Directory.Delete(_folder, true);
+        }
     }
 
     [Fact]
