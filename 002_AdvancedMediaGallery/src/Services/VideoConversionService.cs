@@ -47,6 +47,9 @@ public sealed class VideoConversionService
             {
                 double duration = 0;
                 var lastErrors = new Queue<string>();
+                // Set once FFmpeg has written the input's header (Duration comes before "Stream
+                // mapping:"), so every Running report after it carries the duration.
+                var headerRead = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 var errorTask = Task.Run(async () =>
                 {
                     string? line;
@@ -57,13 +60,16 @@ public sealed class VideoConversionService
                         if (Volatile.Read(ref duration) <= 0 && trimmed.StartsWith("Duration: ", StringComparison.Ordinal)
                             && TimeSpan.TryParse(trimmed["Duration: ".Length..].Split(',')[0], CultureInfo.InvariantCulture, out var length))
                             Volatile.Write(ref duration, length.TotalSeconds);
+                        if (trimmed.StartsWith("Stream mapping:", StringComparison.Ordinal)) headerRead.TrySetResult();
                         lastErrors.Enqueue(trimmed);
                         if (lastErrors.Count > 5) lastErrors.Dequeue();
                     }
+                    headerRead.TrySetResult();
                     return string.Join(Environment.NewLine, lastErrors);
                 });
                 try
                 {
+                    await headerRead.Task.WaitAsync(cancellationToken);
                     double converted = 0;
                     string? line;
                     while ((line = await process.StandardOutput.ReadLineAsync(cancellationToken)) != null)

@@ -4,6 +4,10 @@ using AdvancedMediaGallery.Models;
 using AdvancedMediaGallery.Services;
 using Xunit;
 
+// Several tests change process-wide state (the app folder, PATH, the effective user) and the
+// FFmpeg tests compete for the two cores, so no tests run in parallel.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AdvancedMediaGallery.Tests;
 
 [CollectionDefinition(nameof(AppRulesTests), DisableParallelization = true)]
