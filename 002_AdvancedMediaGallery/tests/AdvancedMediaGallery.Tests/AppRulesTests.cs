@@ -4,22 +4,34 @@ using AdvancedMediaGallery.Models;
 using AdvancedMediaGallery.Services;
 using Xunit;
 
-// Several tests change process-wide state (the app folder, PATH, the effective user) and the
-// FFmpeg tests compete for the two cores, so no tests run in parallel.
+// Several tests change process-wide state (the app folder, PATH, the effective user, files beside
+// the test assembly) and the FFmpeg tests compete for the two cores, so no tests run in parallel.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AdvancedMediaGallery.Tests;
 
-[CollectionDefinition(nameof(AppRulesTests), DisableParallelization = true)]
-public sealed class AppRulesCollection { }
-
-// Not run in parallel: the scan test briefly drops root rights for the whole process, and the
-// metadata test writes the managers' files beside the test assembly.
-[Collection(nameof(AppRulesTests))]
 public sealed class AppRulesTests
 {
     [DllImport("libc")] private static extern uint geteuid();
     [DllImport("libc")] private static extern int seteuid(uint euid);
+
+    [Fact]
+    public async Task ScanAsync_SortsFilesByTypeCapsEachTypeInDemoModeAndTheCacheKeepsThem()
+    {
+        using var app = new TempAppFolder();
+        var media = Directory.CreateDirectory(Path.Combine(app.Path, "media")).FullName;
+        foreach (var name in new[] { "a.mp3", "b.flac", "c.m4a", "d.mp4", "e.mkv", "f.jpg", "notes.txt" })
+            File.WriteAllText(Path.Combine(media, name), "");
+
+        var items = await new MediaScanner(new ErrorLogger()).ScanAsync(new AppConfig { CombinedMediaDirectory = media }, null!, CancellationToken.None, demoMode: true, demoLimitPerType: 2);
+
+        Assert.Equal(2, items.Count(i => i.MediaType == MediaType.Music));
+        Assert.Equal(new[] { "d.mp4", "e.mkv" }, items.Where(i => i.MediaType == MediaType.Video).Select(i => i.FileName).Order());
+        Assert.Equal("f.jpg", Assert.Single(items, i => i.MediaType == MediaType.Photo).FileName);
+        var cache = new LibraryCacheManager(new ErrorLogger());
+        cache.Save(items);
+        Assert.Equal(items.Select(i => i.FilePath), cache.Load().Select(i => i.FilePath));
+    }
 
     [Fact, UnsupportedOSPlatform("windows")]
     public async Task ScanAsync_SkipsASubfolderItCannotOpen()
