@@ -8,13 +8,8 @@ namespace AdvancedMediaGallery.Tests;
 
 /// <summary>
 /// The services keep their files beside the program (AppContext.BaseDirectory), which these tests
-/// point at a temporary folder; the collection runs alone because that setting is process-wide.
+/// point at a temporary folder; the setting is process-wide, so no tests run in parallel.
 /// </summary>
-[CollectionDefinition(nameof(AppFolderCollection), DisableParallelization = true)]
-public sealed class AppFolderCollection
-{
-}
-
 public sealed class TempAppFolder : IDisposable
 {
     public string Path { get; } = Directory.CreateTempSubdirectory("melmedor-").FullName;
@@ -28,7 +23,6 @@ public sealed class TempAppFolder : IDisposable
     }
 }
 
-[Collection(nameof(AppFolderCollection))]
 public sealed class SettingsServicesTests
 {
     [Fact]

@@ -91,15 +91,13 @@ public sealed class VideoConversionServiceTests : IDisposable
     }
 }
 
-[CollectionDefinition(nameof(FfmpegMissingTests), DisableParallelization = true)]
-[Collection(nameof(FfmpegMissingTests))]
 public sealed class FfmpegMissingTests
 {
     [Fact]
     public async Task MissingFfmpegGivesTheNotFoundMessage()
     {
         // The lookup reads runtime/ and the program folder, then PATH; all three point at an empty
-        // folder here. The collection runs alone, so no other test sees this.
+        // folder here. No tests run in parallel, so no other test sees this.
         const string baseKey = "APP_CONTEXT_BASE_DIRECTORY";
         var originalBase = AppContext.GetData(baseKey);
         var originalPath = Environment.GetEnvironmentVariable("PATH");
