@@ -201,6 +201,13 @@ public partial class SettingsPage : UserControl
 
     private void RestoreBackup_Click(object sender, RoutedEventArgs e)
     {
+        // A backup holds the licence state, so a demo install may not restore one.
+        if (_vm.IsDemoMode)
+        {
+            OverlayDialog.Show(this, "Please purchase MelmeDor Pro to unlock all features. Visit https://www.store.example to purchase.", "MelmeDor");
+            return;
+        }
+
         if (SelectedBackup() is not { } backup
             || !OverlayDialog.Confirm(this, $"Restore the backup from {backup.Summary}?{Environment.NewLine}{Environment.NewLine}Settings, library, playlists, photo and video details and license state will be replaced. The current data is backed up first.", "Restore Backup?"))
         {
