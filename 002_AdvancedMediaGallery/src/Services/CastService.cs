@@ -139,7 +139,9 @@ public sealed class CastService
             RedirectStandardError = true
         };
         foreach (var argument in new[] { "-hide_banner", "-nostdin", "-y", "-i", item.FilePath, "-map", "0:v:0", "-map", "0:a:0?",
-                     "-c:v", "libx264", "-preset", early ? "ultrafast" : "veryfast", "-pix_fmt", "yuv420p", "-c:a", "aac", "-ac", "2",
+                     "-vf", "scale='min(1920,iw)':'min(1080,ih)':force_original_aspect_ratio=decrease:force_divisible_by=2",
+                     "-c:v", "libx264", "-preset", early ? "ultrafast" : "veryfast", "-profile:v", "high", "-level:v", "4.1",
+                     "-pix_fmt", "yuv420p", "-c:a", "aac", "-ac", "2",
                      "-movflags", early ? "frag_keyframe+empty_moov+default_base_moof" : "+faststart", "-f", "mp4", output })
         {
             start.ArgumentList.Add(argument);

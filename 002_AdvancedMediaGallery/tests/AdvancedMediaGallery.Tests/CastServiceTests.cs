@@ -76,11 +76,11 @@ public sealed class CastServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task RefusedVideo_ThrowsThenCastsAsTranscodedMp4()
+    public async Task RefusedVideo_ThrowsThenCastsAsTranscodedMp4WithinFullHd()
     {
         var clip = Path.Combine(_folder, "clip.avi");
         using (var ffmpeg = Process.Start(Path.Combine(AppContext.BaseDirectory, "runtime", "ffmpeg.exe"),
-                   new[] { "-v", "error", "-f", "lavfi", "-i", "testsrc=size=64x48:rate=5", "-t", "1", "-c:v", "mpeg4", clip }))
+                   new[] { "-v", "error", "-f", "lavfi", "-i", "testsrc=size=2000x1000:rate=5", "-t", "1", "-c:v", "mpeg4", clip }))
         {
             await ffmpeg.WaitForExitAsync();
         }
@@ -94,7 +94,15 @@ public sealed class CastServiceTests : IAsyncLifetime
 
         Assert.True(_cast.IsCasting);
         Assert.Equal("video/mp4", (string?)_receiver.Media!["contentType"]);
-        Assert.Equal("ftyp"u8.ToArray(), _receiver.Fetched[(string)_receiver.Media["contentId"]!][4..8]);
+        var mp4 = _receiver.Fetched[(string)_receiver.Media["contentId"]!];
+        Assert.Equal("ftyp"u8.ToArray(), mp4[4..8]);
+        // Scaled down to fit 1920x1080 with its aspect kept: the avc1 sample entry (after stsd; ftyp names avc1 too) holds
+        // the size, its avcC the H.264 High 4.1 profile.
+        var stsd = mp4.AsSpan().IndexOf("stsd"u8);
+        var avc1 = stsd + mp4.AsSpan(stsd).IndexOf("avc1"u8);
+        var avcC = mp4.AsSpan().IndexOf("avcC"u8);
+        Assert.Equal((1920, 960), ((mp4[avc1 + 28] << 8) | mp4[avc1 + 29], (mp4[avc1 + 30] << 8) | mp4[avc1 + 31]));
+        Assert.Equal((100, 41), ((int)mp4[avcC + 5], (int)mp4[avcC + 7]));
     }
 
     [Fact]
