@@ -96,6 +96,7 @@ public partial class HomePage : UserControl, ISearchRefreshable
         row.Children.Add(new TextBlock
         {
             Text = title,
+            Foreground = ThemeResource("TextBrush", Colors.White),
             FontWeight = FontWeights.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         });
