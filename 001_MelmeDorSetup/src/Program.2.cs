@@ -138,6 +138,14 @@ internal sealed class SetupForm : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
+        // While an install or repair runs (RenderProgress disables Cancel until it ends), the form
+        // stays open, so the work is never left half done.
+        if (!_cancel.Enabled)
+        {
+            e.Cancel = true;
+            return;
+        }
+
         // Closing by any route before the completion page, including the window's close box, is
         // reported as a cancel. A failure code already set by MapFailureToExitCode is non-zero, so
         // this check leaves it untouched.

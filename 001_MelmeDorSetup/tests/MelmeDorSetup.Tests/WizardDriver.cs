@@ -56,7 +56,8 @@ internal static class WizardDriver
                 yield return () => Click(form, "Next");
                 yield return () => Type(form, args[1]);
                 yield return () => Tick(form, "Create Start Menu shortcut", false);
-                yield return () => Click(form, "Install");
+                // The close box right after Install is refused: the install runs on to Finish.
+                yield return () => Click(form, "Install") && CloseMidway(form);
                 yield return () => Click(form, "Finish");
                 break;
             case "repair":
@@ -78,6 +79,12 @@ internal static class WizardDriver
         }
 
         button.PerformClick();
+        return true;
+    }
+
+    private static bool CloseMidway(Form form)
+    {
+        form.Close();
         return true;
     }
 
