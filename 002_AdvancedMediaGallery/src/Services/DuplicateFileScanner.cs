@@ -52,9 +52,19 @@ public sealed class DuplicateFileScanner
                     token.ThrowIfCancellationRequested();
                     hashesChecked++;
                     progress?.Report($"Scanned {files.Count:n0} media files. Checking possible duplicate {hashesChecked:n0} of {possibleDuplicateCount:n0}: {Path.GetFileName(candidate.Path)}");
-                    // Hashing can throw on a file that became unreadable after enumeration;
-                    // nothing here catches it, so it ends the whole scan.
-                    var hash = ComputeHash(candidate.Path);
+                    // A file that became unreadable after enumeration (locked, deleted) is
+                    // skipped, so it does not end the whole scan.
+                    string hash;
+                    try
+                    {
+                        hash = ComputeHash(candidate.Path);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Log($"Duplicate scan skipped file: {candidate.Path}", ex);
+                        continue;
+                    }
+
                     if (!hashGroups.TryGetValue(hash, out var group))
                     {
                         group = [];
@@ -89,11 +99,11 @@ public sealed class DuplicateFileScanner
 
             progress?.Report($"Scanning {root}");
             IEnumerable<string> paths;
-            // Only the EnumerateFiles call is guarded; because enumeration is lazy, errors raised
-            // while iterating inside subfolders escape this catch.
+            // The enumeration is lazy; subfolders that cannot be opened are skipped instead of
+            // failing the loop below. Hidden and system files are still listed.
             try
             {
-                paths = Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories);
+                paths = Directory.EnumerateFiles(root, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
             }
             catch (Exception ex)
             {

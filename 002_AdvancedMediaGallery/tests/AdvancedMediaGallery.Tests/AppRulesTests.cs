@@ -44,12 +44,7 @@ public sealed class AppRulesTests
             File.WriteAllText(Path.Combine(locked.FullName, "b.mp4"), "");
             root.UnixFileMode = (UnixFileMode)0b111_101_101; // rwxr-xr-x
             locked.UnixFileMode = UnixFileMode.None;
-            // Root reads any folder whatever its mode, so as root the scan runs as "nobody".
-            var asRoot = geteuid() == 0;
-            if (asRoot) Assert.Equal(0, seteuid(65534));
-            List<MediaItem> items;
-            try { items = await new MediaScanner(new ErrorLogger()).ScanAsync(new AppConfig { VideoDirectory = root.FullName }, null!, CancellationToken.None); }
-            finally { if (asRoot) seteuid(0); }
+            var items = await AsNobodyAsync(() => new MediaScanner(new ErrorLogger()).ScanAsync(new AppConfig { VideoDirectory = root.FullName }, null!, CancellationToken.None));
             Assert.Equal(new[] { "a.mp4" }, items.Select(i => i.FileName));
         }
         finally
@@ -57,6 +52,15 @@ public sealed class AppRulesTests
             locked.UnixFileMode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
             root.Delete(true);
         }
+    }
+
+    /// <summary>Root reads any folder or file whatever its mode, so as root the work runs as "nobody".</summary>
+    internal static async Task<T> AsNobodyAsync<T>(Func<Task<T>> work)
+    {
+        var asRoot = geteuid() == 0;
+        if (asRoot) Assert.Equal(0, seteuid(65534));
+        try { return await work(); }
+        finally { if (asRoot) seteuid(0); }
     }
 
     [Fact]

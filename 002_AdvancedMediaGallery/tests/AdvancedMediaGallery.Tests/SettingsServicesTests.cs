@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Versioning;
 using AdvancedMediaGallery.Models;
 using AdvancedMediaGallery.Services;
 using Xunit;
@@ -68,7 +69,7 @@ public sealed class SettingsServicesTests
         Assert.Contains(backups.ListBackups(), info => info.Name.StartsWith("before-restore_"));
     }
 
-    [Fact]
+    [Fact, UnsupportedOSPlatform("windows")]
     public async Task DuplicateFinderGroupsEqualFilesAndIgnoresOthers()
     {
         using var app = new TempAppFolder();
@@ -78,10 +79,20 @@ public sealed class SettingsServicesTests
         File.WriteAllText(Path.Combine(photoFolder, "z.jpg"), "else picture");
         File.WriteAllText(Path.Combine(photoFolder, "notes.txt"), "same picture");
         File.WriteAllText(Path.Combine(app.Path, "song.mp3"), "a longer song");
+        // A folder and a same-sized file that cannot be read are skipped, not an end to the scan.
+        var locked = Directory.CreateDirectory(Path.Combine(photoFolder, "locked"));
+        File.WriteAllText(Path.Combine(locked.FullName, "w.jpg"), "same picture");
+        var unreadable = Path.Combine(photoFolder, "v.jpg");
+        File.WriteAllText(unreadable, "same picture");
+        File.SetUnixFileMode(app.Path, (UnixFileMode)0b111_101_101); // rwxr-xr-x
+        File.SetUnixFileMode(unreadable, UnixFileMode.None);
+        locked.UnixFileMode = UnixFileMode.None;
         // The combined folder holds the photo folder, so every photo is found twice.
         var config = new AppConfig { CombinedMediaDirectory = app.Path, PhotoDirectory = photoFolder };
 
-        var groups = await new DuplicateFileScanner(new ErrorLogger()).FindDuplicatesAsync(config, new DuplicateScanScope(true, true, true), null, CancellationToken.None);
+        List<DuplicateFileGroup> groups;
+        try { groups = await AppRulesTests.AsNobodyAsync(() => new DuplicateFileScanner(new ErrorLogger()).FindDuplicatesAsync(config, new DuplicateScanScope(true, true, true), null, CancellationToken.None)); }
+        finally { locked.UnixFileMode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute; }
 
         var group = Assert.Single(groups);
         Assert.Equal(["x.jpg", "y.jpg"], group.Files.Select(file => Path.GetFileName(file.Path)));
