@@ -13,6 +13,7 @@ public sealed class MusicPlayerService
     private readonly ErrorLogger _logger;
     private List<MediaItem> _queue = new();
     private int _index = -1;
+    private int _failuresInRow;
     public event Action? StateChanged;
     public MediaItem? CurrentTrack => _index >= 0 && _index < _queue.Count ? _queue[_index] : null;
     public bool IsPlaying { get; private set; }
@@ -26,10 +27,11 @@ public sealed class MusicPlayerService
     public MusicPlayerService(ErrorLogger logger)
     {
         _logger = logger;
-        // Both ending and failure advance and play the next track, so a queue of unplayable files
-        // keeps cycling.
+        // Both ending and failure advance and play the next track; after as many failures in a row
+        // as the queue holds, playback stops instead of cycling through unplayable files.
         _player.MediaEnded += (_, _) => Next(true);
-        _player.MediaFailed += (_, e) => { _logger.Log("Music playback failed.", e.ErrorException); Next(true); };
+        _player.MediaOpened += (_, _) => _failuresInRow = 0;
+        _player.MediaFailed += (_, e) => { _logger.Log("Music playback failed.", e.ErrorException); if (++_failuresInRow < _queue.Count) Next(true); else { _failuresInRow = 0; Stop(); } };
         _timer.Tick += (_, _) => StateChanged?.Invoke();
         _timer.Start();
         Volume = 0.8;
