@@ -75,6 +75,9 @@ public static class OverlayDialog
             OverlaySurfaceRefresher.QueueRefresh(host);
             frame.Continue = false;
         });
+        // An overlay removed without an answer (a later dialog clears stale ones) ends its frame
+        // too, so its caller gets null instead of waiting forever.
+        overlay.Unloaded += (_, _) => frame.Continue = false;
 
         host.Children.Add(overlay);
         Keyboard.Focus(overlay);
@@ -102,6 +105,8 @@ public static class OverlayDialog
             OverlaySurfaceRefresher.QueueRefresh(host);
             frame.Continue = false;
         });
+        // Removed without an answer, the overlay still ends its frame, which gives Cancel below.
+        overlay.Unloaded += (_, _) => frame.Continue = false;
 
         host.Children.Add(overlay);
         Keyboard.Focus(overlay);
