@@ -111,11 +111,14 @@ public sealed class ThumbnailService
                     RedirectStandardOutput = true
                 };
                 // -n makes FFmpeg refuse to overwrite; -ss before -i seeks the input to 15 seconds
-                // before decoding a single frame.
+                // before decoding a single frame. -stream_loop repeats a shorter clip, so the seek
+                // still lands on one of its frames instead of past its end.
                 psi.ArgumentList.Add("-n");
                 psi.ArgumentList.Add("-hide_banner");
                 psi.ArgumentList.Add("-loglevel");
                 psi.ArgumentList.Add("error");
+                psi.ArgumentList.Add("-stream_loop");
+                psi.ArgumentList.Add("-1");
                 psi.ArgumentList.Add("-ss");
                 psi.ArgumentList.Add("00:00:15");
                 psi.ArgumentList.Add("-i");
