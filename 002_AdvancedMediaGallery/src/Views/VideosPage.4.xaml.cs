@@ -409,6 +409,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
 
     private void MpvProcess_Exited(object? sender, EventArgs e)
     {
+        Process? ended = null;
         // Exited fires on a thread-pool thread, so the UI state is changed on the dispatcher.
         Dispatcher.Invoke(() =>
         {
@@ -419,6 +420,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
             // An exit with no known duration within five ticks is counted as a failed start, not
             // as the end of playback.
             var wasStartupFailure = _mpvDuration <= 0 && _openingTicks <= 5;
+            ended = _mpvProcess;
             _mpvProcess = null;
             _usingMpvPlayer = false;
             _isPlaying = false;
@@ -435,6 +437,9 @@ public partial class VideosPage : UserControl, ISearchRefreshable
                 TryModernPlayer();
             }
         });
+        // Disposed here and not on the dispatcher: Process holds its own lock while it raises
+        // Exited, so disposing it from another thread meanwhile would deadlock.
+        ended?.Dispose();
     }
 
     private async Task RefreshMpvStateAsync()
@@ -758,6 +763,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
             _vm.Logger.Log("Windows Media Player did not open video, switching to WPF fallback. WMP status: " + _player.Status + ". File: " + _currentVideo.FilePath);
             StopMpvPlayer();
             StopModernPlayer();
+            StopVlc();
             _player.Stop();
             DetachWindowsPlayerHost();
             ModernVideoView.Visibility = Visibility.Collapsed;

@@ -180,6 +180,8 @@ public partial class VideosPage : UserControl, ISearchRefreshable
     private void FallbackVideo_MediaFailed(object sender, ExceptionRoutedEventArgs e)
     {
         _vm.Logger.Log("Fallback video playback failed: " + _currentVideo?.FilePath, e.ErrorException);
+        _isPlaying = false;
+        PlayButton.Content = "Play";
         VideoStatusText.Text = "Failed";
         UpdatePlayerInfoText();
         ShowVideoMessage("MelmeDor could not play this video. The codec may be missing or the file may be damaged.", "Video playback problem");
@@ -276,13 +278,36 @@ public partial class VideosPage : UserControl, ISearchRefreshable
     private void ShowVlcVideoFullscreen()
     {
         if (_vlcPlayer is null) return;
+        // LibVLC's own fullscreen flag does nothing for a view embedded in the page, so the view
+        // itself moves into a borderless maximized window, as the MPV panel does, and back.
+        var index = VideoSurfaceLayer.Children.IndexOf(VlcVideoView);
         try
         {
-            _vlcPlayer.Fullscreen = true;
+            VideoSurfaceLayer.Children.Remove(VlcVideoView);
+            var window = new Window
+            {
+                Background = System.Windows.Media.Brushes.Black,
+                WindowStyle = WindowStyle.None,
+                WindowState = WindowState.Maximized,
+                Topmost = true,
+                Content = VlcVideoView
+            };
+            window.KeyDown += (_, e) =>
+            {
+                if (e.Key == Key.Escape) window.Close();
+            };
+            window.MouseDoubleClick += (_, _) => window.Close();
+            window.Closed += (_, _) =>
+            {
+                window.Content = null;
+                VideoSurfaceLayer.Children.Insert(index, VlcVideoView);
+            };
+            window.ShowDialog();
         }
         catch (Exception ex)
         {
             _vm.Logger.Log("VLC fullscreen failed.", ex);
+            if (VlcVideoView.Parent is null) VideoSurfaceLayer.Children.Insert(index, VlcVideoView);
             ShowVideoMessage("Video fullscreen could not be started for this file.", "MelmeDor");
         }
     }
@@ -357,6 +382,8 @@ public partial class VideosPage : UserControl, ISearchRefreshable
 
         try
         {
+            // WebView2 starts only once it has a window handle, which the window gets when shown.
+            window.Show();
             await fullView.EnsureCoreWebView2Async();
             fullView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             // The fullscreen page reports its position through web messages; only finite, numeric
@@ -383,9 +410,10 @@ public partial class VideosPage : UserControl, ISearchRefreshable
         catch (Exception ex)
         {
             _vm.Logger.Log("Modern fullscreen player could not be initialized.", ex);
+            window.Close();
             ShowVideoMessage("Video fullscreen could not be started for this file.", "MelmeDor");
-            // If the fullscreen view could not start, the inline player is restored to its state
-            // from before the overlay, and no window is shown.
+            // If the fullscreen view could not start, its window is closed and the inline player
+            // is restored to its state from before the overlay.
             RestoreVideoAfterOverlay(wasPlaying);
             return;
         }
@@ -410,7 +438,6 @@ public partial class VideosPage : UserControl, ISearchRefreshable
                 UpdatePlayerInfoText();
             }
         };
-        window.ShowDialog();
     }
 
     private void ShowFallbackVideoFullscreen()
@@ -452,8 +479,9 @@ public partial class VideosPage : UserControl, ISearchRefreshable
         window.Closed += (_, _) =>
         {
             // Copies the fullscreen position back, so the page player continues where fullscreen
-            // stopped.
+            // stopped, then closes the fullscreen copy so it stops playing.
             FallbackVideo.Position = fullVideo.Position;
+            fullVideo.Close();
             if (wasPlaying)
             {
                 FallbackVideo.Play();

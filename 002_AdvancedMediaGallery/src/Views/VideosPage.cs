@@ -19,6 +19,7 @@ public partial class VideosPage : System.Windows.Controls.UserControl, AdvancedM
     {
         this._timer.Stop();
         this.StopVlc();
+        this.StopMpvPlayer();
         try
         {
             this._player.Stop();
@@ -136,6 +137,8 @@ public partial class VideosPage : System.Windows.Controls.UserControl, AdvancedM
         if (!animate)
         {
             this.RemoveVideoSurfaceForLayoutChange();
+            // The held open animation is cleared first, or it would keep X at 0 over this value.
+            this.OptionsSlideTransform.BeginAnimation(dp: System.Windows.Media.TranslateTransform.XProperty, animation: null);
             this.OptionsSlideTransform.X = 380;
             this.OptionsPanel.Opacity = 1;
             this.OptionsPanel.Visibility = System.Windows.Visibility.Collapsed;
