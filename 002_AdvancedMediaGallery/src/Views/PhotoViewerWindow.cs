@@ -453,8 +453,8 @@ namespace AdvancedMediaGallery.Views
             Scroller.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
             Scroller.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
             Fit();
-            UpdateCaptionDisplayMode();
             _slideshow.Start();
+            UpdateCaptionDisplayMode();
             SlideButton.Content = "Stop";
         }
 
@@ -484,7 +484,7 @@ namespace AdvancedMediaGallery.Views
                 return;
             }
 
-            CaptionText.Visibility = string.IsNullOrWhiteSpace(CaptionText.Text) ? Visibility.Collapsed : Visibility.Visible;
+            CaptionText.Visibility = Visibility.Collapsed;
         }
 
         private void Window_KeyDown(object sender, KeyEventArgs e)
@@ -783,10 +783,7 @@ namespace AdvancedMediaGallery.Views
                 // The displayed bitmap is released before the same file is overwritten.
                 PhotoImage.Source = null;
                 encoder.Frames.Add(BitmapFrame.Create(cropped));
-                // File.Create truncates the original before writing. If encoding fails partway
-                // through, the file is left incomplete.
-                using (var fs = File.Create(item.FilePath))
-                    encoder.Save(fs);
+                SaveReplacingFile(encoder, item.FilePath);
                 item.DateModified = File.GetLastWriteTime(item.FilePath);
                 item.Width = cropped.PixelWidth;
                 item.Height = cropped.PixelHeight;
@@ -1034,7 +1031,6 @@ namespace AdvancedMediaGallery.Views
         {
             try
             {
-                PhotoImage.Source = null;
                 // The rotation is applied to the oriented image loaded from disk, not to the
                 // displayed source. The pending angle is a multiple of 90 from 90 to 270.
                 var rotated = new TransformedBitmap(ThumbnailService.LoadOrientedPhoto(item.FilePath), new RotateTransform(degrees));
@@ -1045,9 +1041,10 @@ namespace AdvancedMediaGallery.Views
                     OverlayDialog.Show(this, "This photo type cannot be rotated and saved to disk yet.", "Rotation not saved");
                     return false;
                 }
+                // The displayed bitmap is released before the same file is overwritten.
+                PhotoImage.Source = null;
                 encoder.Frames.Add(BitmapFrame.Create(rotated));
-                using (var fs = File.Create(item.FilePath))
-                    encoder.Save(fs);
+                SaveReplacingFile(encoder, item.FilePath);
                 item.DateModified = File.GetLastWriteTime(item.FilePath);
                 item.Width = rotated.PixelWidth;
                 item.Height = rotated.PixelHeight;
@@ -1060,7 +1057,27 @@ namespace AdvancedMediaGallery.Views
             {
                 _logger.Log("Photo rotation could not be saved: " + item.FilePath, ex);
                 OverlayDialog.Show(this, "MelmeDor could not save the rotation to the photo file. The file may be read-only or in use.", "Rotation not saved");
+                LoadCurrent();
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Encodes into a file beside the photo and only then moves it over the photo, so a failed
+        /// encode or write leaves the original untouched.
+        /// </summary>
+        private static void SaveReplacingFile(BitmapEncoder encoder, string filePath)
+        {
+            var tempPath = filePath + ".saving";
+            try
+            {
+                using (var fs = File.Create(tempPath))
+                    encoder.Save(fs);
+                File.Move(tempPath, filePath, true);
+            }
+            finally
+            {
+                File.Delete(tempPath);
             }
         }
 

@@ -33,7 +33,7 @@ public partial class PhotosPage : UserControl, ISearchRefreshable
     private string _activeLocationKey = "";
     private string _activeLocationLabel = "";
     private List<PhotoLocationRow> _locationRows = [];
-    private readonly Dictionary<string, PhotoLocation> _photoLocationCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, PhotoLocation> _photoLocationCache = new(StringComparer.OrdinalIgnoreCase);
     private int _page;
     private int _preSearchPage;
     private PhotoLocationRow? _selectedLocationPreviewRow;
@@ -366,8 +366,8 @@ public partial class PhotosPage : UserControl, ISearchRefreshable
             .Where(i => i.MediaType == MediaType.Photo)
             .ToList();
         // Grouping reads files for GPS on a worker thread. It uses the instance-level
-        // _photoLocationCache and the static name cache, so the UI must not read locations at the
-        // same time.
+        // _photoLocationCache, which is concurrent so a re-render on the UI thread may read it
+        // meanwhile, and the static name cache, which takes its lock.
         _locationRows = await Task.Run(() => BuildPhotoLocationRows(photos));
         try
         {
@@ -708,6 +708,8 @@ public partial class PhotosPage : UserControl, ISearchRefreshable
         await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Background);
         try
         {
+            // A search typed while waiting above may have cleared the selected row.
+            if (_selectedLocationPreviewRow is null) return;
             _selectedLocationPreviewCount = Math.Min(_selectedLocationPreviewCount + 50, _selectedLocationPreviewRow.Photos.Count);
             // Rebuilds every tile up to the new count, not only the added ones, so each batch
             // reloads all earlier thumbnails as well.
