@@ -16,6 +16,7 @@ public sealed class PhotoMetadataManager
     private readonly ErrorLogger _logger;
     private readonly string _path = Path.Combine(AppContext.BaseDirectory, "photo-metadata.json");
     private Dictionary<string, PhotoUserMetadata> _metadata = new(StringComparer.OrdinalIgnoreCase);
+    private bool _loadFailed;
 
     public PhotoMetadataManager(ErrorLogger logger)
     {
@@ -51,7 +52,7 @@ public sealed class PhotoMetadataManager
             SubCategory = item.SubCategory.Trim(),
             ManualLocation = item.ManualLocation.Trim()
         };
-        // Every change rewrites the whole file. Failures are only logged.
+        // Every change rewrites the whole file, unless it could not be read. Failures are only logged.
         Save();
     }
 
@@ -63,6 +64,7 @@ public sealed class PhotoMetadataManager
 
     public void Load()
     {
+        _loadFailed = false;
         try
         {
             if (!File.Exists(_path))
@@ -83,6 +85,7 @@ public sealed class PhotoMetadataManager
         {
             _logger.Log("Failed to load photo metadata.", ex);
             _metadata = new Dictionary<string, PhotoUserMetadata>(StringComparer.OrdinalIgnoreCase);
+            _loadFailed = true;
         }
     }
 
@@ -111,6 +114,8 @@ public sealed class PhotoMetadataManager
 
     private void Save()
     {
+        // A file that could not be read is not overwritten, so its stored entries are not lost.
+        if (_loadFailed) return;
         try
         {
             File.WriteAllText(_path, JsonSerializer.Serialize(_metadata, new JsonSerializerOptions

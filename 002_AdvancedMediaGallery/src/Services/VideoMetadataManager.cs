@@ -13,6 +13,7 @@ public sealed class VideoMetadataManager
 	private readonly ErrorLogger _logger;
 	private readonly string _path = Path.Combine(AppContext.BaseDirectory, "video-metadata.json");
 	private Dictionary<string, VideoUserMetadata> _metadata = new(StringComparer.OrdinalIgnoreCase);
+	private bool _loadFailed;
 
 	public VideoMetadataManager(ErrorLogger logger)
 	{
@@ -40,7 +41,8 @@ public sealed class VideoMetadataManager
 
 	public void SaveVideo(MediaItem item)
 	{
-		// Every save replaces the whole entry for the path and writes the full file at once.
+		// Every save replaces the whole entry for the path and writes the full file at once, unless
+		// the file could not be read.
 		_metadata[item.FilePath] = new VideoUserMetadata
 		{
 			Title = item.Title.Trim(),
@@ -63,6 +65,7 @@ public sealed class VideoMetadataManager
 
 	public void Load()
 	{
+		_loadFailed = false;
 		try
 		{
 			if (!File.Exists(_path))
@@ -79,11 +82,14 @@ public sealed class VideoMetadataManager
 		{
 			_logger.Log("Failed to load video metadata.", ex);
 			_metadata = new(StringComparer.OrdinalIgnoreCase);
+			_loadFailed = true;
 		}
 	}
 
 	private void Save()
 	{
+		// A file that could not be read is not overwritten, so its stored entries are not lost.
+		if (_loadFailed) return;
 		try
 		{
 			File.WriteAllText(_path, JsonSerializer.Serialize(_metadata, new JsonSerializerOptions { WriteIndented = true }));
