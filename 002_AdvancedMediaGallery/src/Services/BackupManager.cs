@@ -57,6 +57,8 @@ public sealed class BackupManager
             Directory.CreateDirectory(_backupPath);
             var name = $"{prefix}_{DateTime.Now:yyyy-MM-dd_HHmmss}";
             var folder = Path.Combine(_backupPath, name);
+            // A second backup within the same second gets a folder of its own: name_2, name_3...
+            for (var n = 2; Directory.Exists(folder); n++) folder = Path.Combine(_backupPath, $"{name}_{n}");
             Directory.CreateDirectory(folder);
 
             foreach (var file in DataFiles)
@@ -83,10 +85,12 @@ public sealed class BackupManager
     {
         try
         {
-            // Backup current data before restore, including license state.
+            // Backup current data before restore, including license state. Without that safety
+            // copy nothing is overwritten.
             _restoringBackupPath = backup.Path;
-            CreateBackup(config, "before-restore");
+            var safetyBackup = CreateBackup(config, "before-restore");
             _restoringBackupPath = null;
+            if (safetyBackup == null) return false;
 
             foreach (var file in DataFiles)
             {
