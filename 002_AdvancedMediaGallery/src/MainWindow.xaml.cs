@@ -552,7 +552,8 @@ namespace AdvancedMediaGallery
             _vm.MusicPlayer.SetQueue(tracks, tracks[0]);
             _vm.MusicPlayer.Load(tracks[0], tracks);
             await CastCurrentMusicTrackAsync();
-            if (_vm.CastService.CurrentDevice is not null)
+            // A failed send has already left casting mode, so the button is not marked again.
+            if (_castingMusicQueue && _vm.CastService.CurrentDevice is not null)
             {
                 CastMusicButton.Content = $"Stop Cast ({DisplayCastDeviceName(_vm.CastService.CurrentDevice)})";
                 CastMusicButton.Tag = "Active";

@@ -83,7 +83,8 @@ public sealed class AlbumCoverService
     public string GetCoverContentType(MediaItem? track)
     {
         var path = GetCoverPath(track);
-        var extension = string.IsNullOrWhiteSpace(path) ? ".png" : Path.GetExtension(path).ToLowerInvariant();
+        // A cover file gone since it was found is served as the generic PNG, as LoadCoverBytes does.
+        var extension = string.IsNullOrWhiteSpace(path) || !File.Exists(path) ? ".png" : Path.GetExtension(path).ToLowerInvariant();
         return extension switch
         {
             ".jpg" or ".jpeg" => "image/jpeg",

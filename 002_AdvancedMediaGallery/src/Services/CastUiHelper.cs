@@ -126,6 +126,9 @@ public static class CastUiHelper
         catch (Exception ex)
         {
             logger.Log("Stop casting failed.", ex);
+            // The busy notice comes off before the error dialog opens, so it does not cover it.
+            overlay?.Close();
+            overlay = null;
             var dialogOwner = owner ?? Application.Current?.MainWindow;
             OverlayDialog.Show(dialogOwner, "MelmeDor could not stop casting from this device.", "MelmeDor");
             return false;

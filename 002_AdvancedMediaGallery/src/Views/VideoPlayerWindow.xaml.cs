@@ -18,6 +18,7 @@ public partial class VideoPlayerWindow : Window
     private readonly MainViewModel _vm;
 
     private bool _musicWasPlaying;
+    private bool _musicAdjusted;
     private bool _seekLock;
 
     public VideoPlayerWindow(MediaItem video, MainViewModel vm)
@@ -47,6 +48,7 @@ public partial class VideoPlayerWindow : Window
 
         if (_musicWasPlaying)
         {
+            _musicAdjusted = true;
             if (_vm.Config.VideoMusicBehavior == VideoMusicBehavior.PauseMusic)
             {
                 _vm.MusicPlayer.Pause();
@@ -67,6 +69,9 @@ public partial class VideoPlayerWindow : Window
 
     private void RestoreMusic()
     {
+        // Music is restored once, at the video's end or when the window closes, whichever is first.
+        if (!_musicAdjusted) return;
+        _musicAdjusted = false;
         if (_vm.Config.VideoMusicBehavior == VideoMusicBehavior.LowerMusicVolume)
         {
             _vm.MusicPlayer.RestoreAfterVideo(false);
@@ -142,6 +147,8 @@ public partial class VideoPlayerWindow : Window
         _seekLock = true;
         Seek.Value = Video.Position.TotalSeconds / Video.NaturalDuration.TimeSpan.TotalSeconds;
         _seekLock = false;
-        TimeText.Text = $"{Video.Position:mm\\:ss}/{Video.NaturalDuration.TimeSpan:mm\\:ss}";
+        // From one hour on, the hours are shown too.
+        var format = Video.NaturalDuration.TimeSpan.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss";
+        TimeText.Text = $"{Video.Position.ToString(format)}/{Video.NaturalDuration.TimeSpan.ToString(format)}";
     }
 }
