@@ -9,10 +9,10 @@ namespace MelmeDorSetup
     internal sealed record InstallerOptions(bool Quiet, bool NoShortcuts, string? InstallDir)
     {
         /// <summary>
-        /// Processes the parse operation.
+        /// Reads the installer's switches from the command line.
         /// </summary>
         /// <param name="args">
-        /// The arguments value to process.
+        /// The command-line arguments.
         /// </param>
         public static InstallerOptions Parse(string[] args)
         {
@@ -75,23 +75,23 @@ namespace MelmeDorSetup
     }
 
     /// <summary>
-    /// Defines the public contract for Program.
+    /// The installer's entry point: a quiet install or the wizard.
     /// </summary>
     internal static class Program
     {
-        private const int ExitSuccess = 0;
+        internal const int ExitSuccess = 0;
         private const int ExitDiskFull = 112;
-        private const int ExitUserCancelled = 1223;
+        internal const int ExitUserCancelled = 1223;
         private const int ExitApplicationAlreadyExists = 1638;
         private const int ExitAlreadyRunning = 1618;
-        private const int ExitPackageRejected = 1260;
+        private const int ExitAccessDenied = 1260;
         private const int ExitGeneralFailure = 1603;
 
         /// <summary>
-        /// Performs the main operation.
+        /// Runs a quiet install or the wizard and returns the process exit code.
         /// </summary>
         /// <param name="args">
-        /// The arguments value to process.
+        /// The command-line arguments.
         /// </param>
         [STAThread]
         private static int Main(string[] args)
@@ -147,7 +147,7 @@ namespace MelmeDorSetup
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException or SecurityException)
             {
-                return ExitPackageRejected;
+                return ExitAccessDenied;
             }
             catch
             {
@@ -168,7 +168,7 @@ namespace MelmeDorSetup
 
             if (ex is UnauthorizedAccessException or SecurityException)
             {
-                return ExitPackageRejected;
+                return ExitAccessDenied;
             }
 
             return ExitGeneralFailure;

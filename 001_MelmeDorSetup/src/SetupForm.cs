@@ -117,7 +117,7 @@ internal sealed class SetupForm : Form
             }
             else
             {
-                ExitCode = 0;
+                ExitCode = Program.ExitSuccess;
                 Close();
             }
         };
@@ -126,7 +126,7 @@ internal sealed class SetupForm : Form
         {
             // Cancelling closes with 1223 rather than 0, so the caller can tell a cancelled setup
             // from a completed one.
-            ExitCode = 1223;
+            ExitCode = Program.ExitUserCancelled;
             Close();
         };
 
@@ -149,9 +149,9 @@ internal sealed class SetupForm : Form
         // Closing by any route before the completion page, including the window's close box, is
         // reported as a cancel. A failure code already set by MapFailureToExitCode is non-zero, so
         // this check leaves it untouched.
-        if (_step < 2 && ExitCode == 0)
+        if (_step < 2 && ExitCode == Program.ExitSuccess)
         {
-            ExitCode = 1223;
+            ExitCode = Program.ExitUserCancelled;
         }
         base.OnFormClosing(e);
     }
@@ -386,7 +386,7 @@ internal sealed class SetupForm : Form
         }
 
         _step = 2;
-        ExitCode = 0;
+        ExitCode = Program.ExitSuccess;
         RenderStep();
     }
 
@@ -422,7 +422,7 @@ internal sealed class SetupForm : Form
         }
 
         _step = 2;
-        ExitCode = 0;
+        ExitCode = Program.ExitSuccess;
         RenderStep();
     }
 
