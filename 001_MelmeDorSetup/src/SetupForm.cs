@@ -1,11 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
-using Microsoft.Win32;
-using System.Windows.Forms.VisualStyles;
-using SdImage = System.Drawing.Image;
-using SdBitmap = System.Drawing.Bitmap;
-using SdGraphicsUnit = System.Drawing.GraphicsUnit;
-using SdRectangle = System.Drawing.Rectangle;
 
 namespace MelmeDorSetup;
 
@@ -23,7 +16,7 @@ internal sealed class SetupForm : Form
     private readonly Button _back = new() { Text = "Back", Width = 92, Enabled = false };
     private readonly Button _next = new() { Text = "Next", Width = 92 };
     private readonly Button _cancel = new() { Text = "Cancel", Width = 92 };
-    private readonly TextBox _installPath = new() { };
+    private readonly TextBox _installPath = new();
     private readonly CheckBox _agree = new() { Text = "I agree to the MelmeDor Terms of Use and License Agreement.", AutoSize = true };
     private readonly CheckBox _desktopShortcut = new() { Text = "Create Desktop shortcut", Checked = true, AutoSize = true };
     private readonly CheckBox _startMenuShortcut = new() { Text = "Create Start Menu shortcut", Checked = true, AutoSize = true };
@@ -174,7 +167,7 @@ internal sealed class SetupForm : Form
         };
         try
         {
-            logo.Image = SdImage.FromStream(SetupEngine.GetResource("logo.png"));
+            logo.Image = Image.FromStream(SetupEngine.GetResource("logo.png"));
         }
         catch
         {
@@ -396,7 +389,7 @@ internal sealed class SetupForm : Form
     /// </summary>
     private async Task RepairAsync()
     {
-        var installDir = _installedPath?.Trim();
+        var installDir = _installedPath.Trim();
         if (string.IsNullOrWhiteSpace(installDir))
         {
             MessageBox.Show(this, "MelmeDor could not find the existing install folder.", AppName + " Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -430,7 +423,7 @@ internal sealed class SetupForm : Form
     {
         // The uninstaller is expected beside the installed files. If it is missing, a warning is
         // shown and the form stays open.
-        var installDir = _installedPath?.Trim();
+        var installDir = _installedPath.Trim();
         var uninstaller = string.IsNullOrWhiteSpace(installDir)
             ? ""
             : Path.Combine(installDir, "MelmeDor_Uninstall.exe");
