@@ -20,7 +20,7 @@ namespace AdvancedMediaGallery
     {
         private const string DefaultWallpaperResource = "pack://application:,,,/Assets/default-wallpaper.png";
 
-        private bool _seeking;
+        private bool _updatingSeekSlider;
         private bool _volumeDragging;
         private bool _appFullscreen;
         private bool _searchStateCaptured;
@@ -583,7 +583,7 @@ namespace AdvancedMediaGallery
                 // If a queue step fails, casting mode is left so later buttons fall back to local
                 // playback.
                 ResetMusicCastState();
-                OverlayDialog.Show(this, $"MelmeDor could not send that song to the cast device. Casting was stopped.", AppInfo.Name);
+                OverlayDialog.Show(this, "MelmeDor could not send that song to the cast device. Casting was stopped.", AppInfo.Name);
                 UpdateMusicBar();
             }
         }
@@ -650,7 +650,7 @@ namespace AdvancedMediaGallery
             // A seek is sent only for user-driven changes: not during a programmatic refresh, only
             // while the mouse is captured inside the slider, and only once a duration is known.
             // The slider range is 0 to 1, so 0.5 on a 240 second track seeks to 120 seconds.
-            if (!_seeking
+            if (!_updatingSeekSlider
                 && MusicSeek.IsMouseCaptureWithin
                 && _vm.MusicPlayer.Duration is TimeSpan duration)
             {
@@ -665,7 +665,7 @@ namespace AdvancedMediaGallery
             if (_vm.MusicPlayer.Duration is not { TotalSeconds: > 0 } duration)
                 return;
 
-            SeekSliderToClick(MusicSeek, e);
+            SetSliderToClick(MusicSeek, e);
             // The progress bar is set right away so it follows the click without waiting for the
             // next 500 ms timer tick.
             MusicProgress.Value = MusicSeek.Value;
@@ -737,11 +737,11 @@ namespace AdvancedMediaGallery
                 {
                     // The flag marks this as a programmatic update, so MusicSeek_ValueChanged does
                     // not turn the timer refresh back into a seek request.
-                    _seeking = true;
+                    _updatingSeekSlider = true;
                     var ratio = _vm.MusicPlayer.Position.TotalSeconds / duration.TotalSeconds;
                     MusicSeek.Value = ratio;
                     MusicProgress.Value = ratio;
-                    _seeking = false;
+                    _updatingSeekSlider = false;
                     MusicTime.Text = $"{_vm.MusicPlayer.Position:mm\\:ss}/{duration:mm\\:ss}";
                 }
                 else
@@ -813,11 +813,6 @@ namespace AdvancedMediaGallery
                     BusyMessageText.Text = "Updating library view...";
                 }
             }
-        }
-
-        private static void SeekSliderToClick(Slider slider, MouseButtonEventArgs e)
-        {
-            SetSliderToClick(slider, e);
         }
 
         private static void SetSliderToClick(Slider slider, MouseButtonEventArgs e)
