@@ -91,8 +91,6 @@ public partial class DarkDatePicker : UserControl
         DaysPanel.Children.Clear();
 
         var accent = ThemeResourceHelper.Color("AccentBrush", Color.FromRgb(77, 163, 255));
-        // The selected border uses the accent itself, so it blends with its fill.
-        var accentSoft = accent;
         var panelAlt = ThemeResourceHelper.Color("PanelAltBrush", Color.FromArgb(224, 32, 36, 45));
         var glass = ThemeResourceHelper.Color("ContentGlassBrush", Color.FromArgb(51, 20, 23, 32));
         var border = ThemeResourceHelper.Color("BorderBrush", Color.FromRgb(58, 65, 78));
@@ -122,7 +120,7 @@ public partial class DarkDatePicker : UserControl
                 MinWidth = 34,
                 MinHeight = 28,
                 Background = new SolidColorBrush(selected ? accent : inMonth ? panelAlt : glass),
-                BorderBrush = new SolidColorBrush(selected ? accentSoft : border),
+                BorderBrush = new SolidColorBrush(selected ? accent : border),
                 Foreground = new SolidColorBrush(selected ? Colors.White : inMonth ? text : muted),
                 FontWeight = selected ? FontWeights.SemiBold : FontWeights.Normal
             };

@@ -83,7 +83,7 @@ public partial class VideoPlayerWindow : Window
         }
     }
 
-    private void VideoPlayerWindow_Closed(object sender, EventArgs e)
+    private void VideoPlayerWindow_Closed(object? sender, EventArgs e)
     {
         _timer.Stop();
         Video.Stop();
