@@ -14,7 +14,7 @@ namespace AdvancedMediaGallery.Views;
 
 public partial class MusicPage : UserControl, ISearchRefreshable
 {
-    private readonly MainViewModel _vm; private int _page; private List<MediaItem> _renderedTracks = new();
+    private readonly MainViewModel _vm; private int _page; private List<MediaItem> _filteredTracks = new();
     private MediaItem? _pendingDeleteTrack;
     private MusicGroupMode _activeGroupMode = MusicGroupMode.None;
     private string _activeGroupKey = "";
@@ -36,9 +36,9 @@ public partial class MusicPage : UserControl, ISearchRefreshable
         int pageSize=Math.Max(1,_vm.Config.MusicPageSize); int pages=Math.Max(1,(int)Math.Ceiling(tracks.Count/(double)pageSize)); _page=Math.Clamp(_page,0,pages-1);
         var groupText = _activeGroupMode == MusicGroupMode.None ? "" : $" - {_activeGroupLabel}";
         PageText.Text=$"Page {_page+1} of {pages} ({tracks.Count} tracks{groupText})";
-        // _renderedTracks keeps the whole filtered list, not just this page, so playback queues
+        // _filteredTracks keeps the whole filtered list, not just this page, so playback queues
         // every matching track across pages.
-        EmptyText.Visibility=tracks.Count==0?Visibility.Visible:Visibility.Collapsed; _renderedTracks=tracks;
+        EmptyText.Visibility=tracks.Count==0?Visibility.Visible:Visibility.Collapsed; _filteredTracks=tracks;
         MusicList.ItemsSource=tracks.Skip(_page*pageSize).Take(pageSize).ToList();
         GroupFilterText.Text = _activeGroupMode == MusicGroupMode.None ? "" : $"Showing: {_activeGroupLabel}";
         GroupFilterText.Visibility = _activeGroupMode == MusicGroupMode.None ? Visibility.Collapsed : Visibility.Visible;
@@ -63,14 +63,14 @@ public partial class MusicPage : UserControl, ISearchRefreshable
     /// The queue is the full filtered list when it has tracks, otherwise every music item in the
     /// library. The chosen item is passed as the start position before Play.
     /// </summary>
-    private void MusicList_MouseDoubleClick(object sender,MouseButtonEventArgs e){if(MusicList.SelectedItem is MediaItem item){_vm.MusicPlayer.SetQueue(_renderedTracks.Count>0?_renderedTracks:_vm.Library.Where(i=>i.MediaType==MediaType.Music),item);_vm.MusicPlayer.Play(item);}}
+    private void MusicList_MouseDoubleClick(object sender,MouseButtonEventArgs e){if(MusicList.SelectedItem is MediaItem item){_vm.MusicPlayer.SetQueue(_filteredTracks.Count>0?_filteredTracks:_vm.Library.Where(i=>i.MediaType==MediaType.Music),item);_vm.MusicPlayer.Play(item);}}
     private void MusicList_SelectionChanged(object sender,SelectionChangedEventArgs e)
     {
         DeleteSelectedTrackButton.IsEnabled = MusicList.SelectedItem is MediaItem && _vm.Config.EnableFileDeletion;
         // While something is playing, selecting a row only updates the delete button. Loading the
         // selection would replace the current track.
         if(_vm.MusicPlayer.IsPlaying) return;
-        if(MusicList.SelectedItem is MediaItem item) _vm.MusicPlayer.Load(item,_renderedTracks.Count>0?_renderedTracks:_vm.Library.Where(i=>i.MediaType==MediaType.Music));
+        if(MusicList.SelectedItem is MediaItem item) _vm.MusicPlayer.Load(item,_filteredTracks.Count>0?_filteredTracks:_vm.Library.Where(i=>i.MediaType==MediaType.Music));
     }
     private List<MediaItem> GetSearchFilteredMusicTracks() => _vm.FilteredLibrary.Cast<MediaItem>().Where(i => i.MediaType == MediaType.Music).ToList();
 
