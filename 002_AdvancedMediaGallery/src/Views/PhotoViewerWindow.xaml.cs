@@ -1114,14 +1114,12 @@ namespace AdvancedMediaGallery.Views
         {
             if (_loadingMetadataControls)
                 return;
-            var category = GetSelectedCategory();
-            LoadSubCategoryBox(category);
+            LoadSubCategoryBox(GetSelectedCategory());
             SubCategoryBox.SelectedItem = NoCategory;
         }
         private void LoadSubCategoryBox(string category)
         {
-            var items = new[] { NoCategory }.Concat(GetSubCategories(category)).ToList();
-            SubCategoryBox.ItemsSource = items;
+            SubCategoryBox.ItemsSource = new[] { NoCategory }.Concat(GetSubCategories(category)).ToList();
             SubCategoryBox.IsEnabled = !string.IsNullOrWhiteSpace(category);
             SubCategoryBox.Opacity = string.IsNullOrWhiteSpace(category) ? .45 : 1;
             SubCategoryBox.ToolTip = string.IsNullOrWhiteSpace(category) ? "Choose a category before choosing a sub-category" : "Photo sub-category";

@@ -179,7 +179,7 @@ public partial class PhotosPage : UserControl, ISearchRefreshable
 
     private static Border CreatePhotoShimmer()
     {
-        var shimmer = new Border
+        return new Border
         {
             Width = 70,
             Height = 160,
@@ -198,7 +198,6 @@ public partial class PhotosPage : UserControl, ISearchRefreshable
                 ]
             }
         };
-        return shimmer;
     }
 
     private static void AnimatePhotoHover(Border tile, Border shimmer, bool entering)
@@ -393,11 +392,7 @@ public partial class PhotosPage : UserControl, ISearchRefreshable
     private List<PhotoLocationRow> BuildPhotoLocationRows(List<MediaItem> photos)
     {
         return photos
-            .GroupBy(photo =>
-            {
-                var location = GetCachedPhotoLocation(photo);
-                return location.Key;
-            }, StringComparer.OrdinalIgnoreCase)
+            .GroupBy(photo => GetCachedPhotoLocation(photo).Key, StringComparer.OrdinalIgnoreCase)
             .Select(group =>
             {
                 var location = GetCachedPhotoLocation(group.First());
