@@ -38,13 +38,13 @@ public sealed class ErrorLogger
         {
             // Both the message and the exception text are sanitised, since either can carry full
             // paths.
-            var builder = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {Sanitize(message)}";
+            var entry = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {Sanitize(message)}";
             if (ex != null)
             {
-                builder += Environment.NewLine + Sanitize(ex.ToString());
+                entry += Environment.NewLine + Sanitize(ex.ToString());
             }
 
-            File.AppendAllText(_logPath, builder + Environment.NewLine);
+            File.AppendAllText(_logPath, entry + Environment.NewLine);
         }
         catch
         {

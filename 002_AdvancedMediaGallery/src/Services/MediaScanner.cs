@@ -128,11 +128,11 @@ public sealed class MediaScanner
             if (item.MediaType == MediaType.Photo)
             {
                 using var stream = File.OpenRead(item.FilePath);
-                var decoder = System.Windows.Media.Imaging.BitmapFrame.Create(stream, System.Windows.Media.Imaging.BitmapCreateOptions.DelayCreation, System.Windows.Media.Imaging.BitmapCacheOption.None);
-                item.Width = decoder.PixelWidth;
-                item.Height = decoder.PixelHeight;
+                var frame = System.Windows.Media.Imaging.BitmapFrame.Create(stream, System.Windows.Media.Imaging.BitmapCreateOptions.DelayCreation, System.Windows.Media.Imaging.BitmapCacheOption.None);
+                item.Width = frame.PixelWidth;
+                item.Height = frame.PixelHeight;
                 // DateTaken stays unset when the metadata has no date or the text does not parse.
-                if (decoder.Metadata is System.Windows.Media.Imaging.BitmapMetadata md && DateTime.TryParse(md.DateTaken, out var taken)) item.DateTaken = taken;
+                if (frame.Metadata is System.Windows.Media.Imaging.BitmapMetadata md && DateTime.TryParse(md.DateTaken, out var taken)) item.DateTaken = taken;
             }
             else if (item.MediaType == MediaType.Music)
             {
