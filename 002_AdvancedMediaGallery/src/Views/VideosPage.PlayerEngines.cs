@@ -55,7 +55,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
                     // The early-exit check applies only within the first five ticks. Past that, an
                     // MPV run with no duration is shown as "Playing" instead of triggering a
                     // fallback.
-                    if (_mpvProcess?.HasExited == true && _openingTicks <= 5)
+                    if (_mpvProcess?.HasExited == true && _openingTicks <= MpvStartupFallbackTicks)
                     {
                         VideoStatusText.Text = "Trying modern player...";
                         UpdatePlayerInfoText();
@@ -64,7 +64,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
                         return;
                     }
 
-                    VideoStatusText.Text = _openingTicks <= 5 ? "Opening MPV..." : "Playing";
+                    VideoStatusText.Text = _openingTicks <= MpvStartupFallbackTicks ? "Opening MPV..." : "Playing";
                     UpdatePlayerInfoText();
                     return;
                 }
@@ -419,7 +419,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
 
             // An exit with no known duration within five ticks is counted as a failed start, not
             // as the end of playback.
-            var wasStartupFailure = _mpvDuration <= 0 && _openingTicks <= 5;
+            var wasStartupFailure = _mpvDuration <= 0 && _openingTicks <= MpvStartupFallbackTicks;
             ended = _mpvProcess;
             _mpvProcess = null;
             _usingMpvPlayer = false;
@@ -818,9 +818,9 @@ public partial class VideosPage : UserControl, ISearchRefreshable
 
         // The video is hidden and paused while the modal window is shown, then restored after it
         // closes, whatever the user chose.
-        var restoreVideoOverlay = PauseAndHideVideoForOverlay();
+        var wasPlaying = PauseAndHideVideoForOverlay();
         var action = ShowMissingCodecWindow();
-        RestoreVideoAfterOverlay(restoreVideoOverlay);
+        RestoreVideoAfterOverlay(wasPlaying);
         if (action.DontShowAgain)
         {
             _vm.Config.ShowMissingCodecPrompt = false;
