@@ -104,7 +104,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
         // return early once they have succeeded.
         Loaded += (_, _) =>
         {
-            ConfigurePlayer();
+            ConfigureWindowsMediaPlayer();
             ConfigureVlcPlayer();
             // The WebView2 setup is not awaited, so the tiles render without waiting for the
             // browser engine to start.
@@ -128,7 +128,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
 
     // Configures the embedded Windows Media Player host. Failures are logged and shown in the
     // status text so the rest of the page still appears.
-    private void ConfigurePlayer()
+    private void ConfigureWindowsMediaPlayer()
     {
         try
         {
