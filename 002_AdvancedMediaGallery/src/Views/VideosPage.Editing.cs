@@ -675,8 +675,7 @@ public partial class VideosPage : System.Windows.Controls.UserControl, AdvancedM
             meta += "   Time: " + video.Time;
         }
 
-        var displayCategory = !string.IsNullOrWhiteSpace(video.Category) ? NormalizeCategory(video.Category) : "";
-        var categoryText = displayCategory ?? "";
+        var categoryText = !string.IsNullOrWhiteSpace(video.Category) ? NormalizeCategory(video.Category) : "";
 
         if (!string.IsNullOrWhiteSpace(video.SubCategory))
         {

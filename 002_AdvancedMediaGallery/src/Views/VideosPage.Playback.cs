@@ -618,7 +618,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
 
     private static Border CreateVideoShimmer()
     {
-        var shimmer = new Border
+        return new Border
         {
             Width = 78,
             Height = 170,
@@ -637,8 +637,6 @@ public partial class VideosPage : UserControl, ISearchRefreshable
                 }
             }
         };
-
-        return shimmer;
     }
 
     private static void AnimateVideoHover(Border tile, Border shimmer, bool entering)
