@@ -155,7 +155,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
 
     private void FallbackVideo_MediaOpened(object sender, RoutedEventArgs e)
     {
-        // The backup player is marked active only once media actually opens.
+        // Once its media opens, the backup player is marked active and playing.
         _usingFallbackPlayer = true;
         _isPlaying = true;
         PlayButton.Content = "Pause";

@@ -112,7 +112,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
             LoadCategoryFilter();
             Render();
         };
-        // Leaving the page stops any playback and destroys the player host.
+        // Leaving the page stops any playback, detaches the player host and hides the player.
         Unloaded += (_, _) => StopPlayback(hidePlayer: true);
         _timer.Tick += (_, _) => UpdateTime();
         _resizeRefreshTimer.Tick += async (_, _) =>
