@@ -546,8 +546,8 @@ public partial class VideosPage : UserControl, ISearchRefreshable
     // Returns null when no thumbnail is available so the caller can show a placeholder.
     private System.Windows.Controls.Image? CreateVideoThumbnailImage(MediaItem video)
     {
-        var img = _vm.ThumbnailService.LoadVideoThumbnail(video, 260);
-        if (img is null)
+        var thumbnail = _vm.ThumbnailService.LoadVideoThumbnail(video, 260);
+        if (thumbnail is null)
         {
             // Returning null lets Render show the placeholder instead of an empty image.
             return null;
@@ -558,7 +558,7 @@ public partial class VideosPage : UserControl, ISearchRefreshable
             Width = 220,
             Height = 135,
             Stretch = System.Windows.Media.Stretch.UniformToFill,
-            Source = img
+            Source = thumbnail
         };
         // The clip uses the same 7-pixel corner radius as the surrounding frame.
         image.Clip = new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(0, 0, 220, 135), 7, 7);
