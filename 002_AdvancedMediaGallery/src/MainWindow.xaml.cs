@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using AdvancedMediaGallery.Models;
 using AdvancedMediaGallery.Services;
 using AdvancedMediaGallery.ViewModels;

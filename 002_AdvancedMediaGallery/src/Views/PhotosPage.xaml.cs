@@ -1,7 +1,6 @@
 using AdvancedMediaGallery.Models;
 using AdvancedMediaGallery.Services;
 using AdvancedMediaGallery.ViewModels;
-using Microsoft.Win32;
 using System.Globalization;
 using System.IO;
 using System.Net.Http;

@@ -1,7 +1,4 @@
 using AdvancedMediaGallery.Models;
-using AdvancedMediaGallery.ViewModels;
-using Forms = System.Windows.Forms;
-using LibVLCSharp.Shared;
 using System;
 using System.Collections.Generic;
 using System.Windows;

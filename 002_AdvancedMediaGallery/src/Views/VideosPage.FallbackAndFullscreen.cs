@@ -1,7 +1,5 @@
 using AdvancedMediaGallery.Services;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using LibVLCSharp.Shared;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;

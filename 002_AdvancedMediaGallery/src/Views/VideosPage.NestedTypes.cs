@@ -1,15 +1,6 @@
-using AdvancedMediaGallery.Models;
-using AdvancedMediaGallery.Services;
-using AdvancedMediaGallery.ViewModels;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-using LibVLCSharp.Shared;
 using System;
 using System.Reflection;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Threading;
 
 namespace AdvancedMediaGallery.Views;
 

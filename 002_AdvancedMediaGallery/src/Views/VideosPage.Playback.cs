@@ -1,17 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using WinForms = System.Windows.Forms;
 using AdvancedMediaGallery.Models;
 using AdvancedMediaGallery.Services;
 

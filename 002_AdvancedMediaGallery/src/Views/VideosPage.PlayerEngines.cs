@@ -2,28 +2,13 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
-using System.Windows.Forms.Integration;
-using LibVLCSharp.Shared;
-using Microsoft.Web.WebView2.Core;
-using AdvancedMediaGallery.Models;
-using AdvancedMediaGallery.ViewModels;
-using Application = System.Windows.Application;
-using Control = System.Windows.Controls.Control;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using MessageBox = System.Windows.MessageBox;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using Orientation = System.Windows.Controls.Orientation;
 using Path = System.IO.Path;
-using Panel = System.Windows.Forms.Panel;
 using UserControl = System.Windows.Controls.UserControl;
-using WinFormsControl = System.Windows.Forms.Control;
 
 namespace AdvancedMediaGallery.Views;
 
